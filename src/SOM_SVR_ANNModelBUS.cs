@@ -106,12 +106,11 @@ namespace BUS
             }
         }
 
-        /// <summary>
-        /// Lists are appended to, never cleared, so training twice on one instance leaves stale
-        /// entries at the front and misaligns cluster indexes.
-        /// </summary>
         public void Train(ProcessedDataDTO data)
         {
+            _gridSvrs = new List<GridSVRModelBUS>();
+            _anns = new List<ANNModelBUS>();
+            _experts = new List<string>();
             /* Train som */
             _somTree.Train(data);
             /* Cluster data with trained som */
