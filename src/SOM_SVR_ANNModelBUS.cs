@@ -114,9 +114,9 @@ namespace BUS
             /* Train som */
             _somTree.Train(data);
             /* Cluster data with trained som */
-            ProcessedDataDTO[] cluters = _somTree.Cluster(data);
+            ProcessedDataDTO[] clusters = _somTree.Cluster(data);
 
-            for (int i = 0; i < cluters.Length; i++)
+            for (int i = 0; i < clusters.Length; i++)
             {
                 /* train gridSVR model */
                 GridSVRModelBUS gridSVR = new GridSVRModelBUS();
@@ -124,7 +124,7 @@ namespace BUS
                 // cluster index, e.g. cluster 2 gives "GridSVR_Model_Cluster2.txt".
                 gridSVR.GridSearchFile = _modelFile + @"\GridSVR_GridSearch_Cluster" + i + ".txt";
                 gridSVR.ModelFile = _modelFile + @"\GridSVR_Model_Cluster" + i + ".txt";
-                gridSVR.Train(cluters[i]);
+                gridSVR.Train(clusters[i]);
                 _gridSvrs.Add(gridSVR);
 
                 /* train ann model */
@@ -135,7 +135,7 @@ namespace BUS
                 ann.MaxOutput = _maxOutput;
                 ann.MinOutput = _minOutput;
 
-                ann.Train(cluters[i]);
+                ann.Train(clusters[i]);
                 _anns.Add(ann);
 
                 // Ties go to GridSVR: the ANN becomes the expert only when its error is strictly
